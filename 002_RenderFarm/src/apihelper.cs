@@ -11,7 +11,6 @@ using System.Windows;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp.Authenticators;
-using RestSharp.Extensions.MonoHttp;
 
 namespace RenderFarm
 {
@@ -25,7 +24,7 @@ namespace RenderFarm
         public string username = "";
         private string cookieName;
         private string cookieValue;
-        private readonly string installationLink = "https://downloads.renderhost.example/installations/wibu/SetupRenderClient.zip";
+        private readonly string installationLink = (serverRoot ?? "https://downloads.renderhost.example/") + "installations/wibu/SetupRenderClient.zip";
         public bool isUserLogin;
         public int minutes;
 
@@ -265,8 +264,10 @@ namespace RenderFarm
             return await restClient.ExecuteAsync(request);
         }
 
-        private static readonly string baseUrlRender = "https://online.renderhost.example/api/v2/render/";
-        private static readonly string baseUrlUser = "https://online.renderhost.example/api/v1/user/";
+        // RENDERFARM_SERVER (such as http://127.0.0.1:8080/) points the client at another server.
+        private static readonly string serverRoot = Environment.GetEnvironmentVariable("RENDERFARM_SERVER");
+        private static readonly string baseUrlRender = (serverRoot ?? "https://online.renderhost.example/") + "api/v2/render/";
+        private static readonly string baseUrlUser = (serverRoot ?? "https://online.renderhost.example/") + "api/v1/user/";
 
         private class AuthBody
         {

@@ -244,7 +244,7 @@ namespace RenderFarm
                 }
 
                 string msg = $"Ошибка при получении результата для задачи: {currentTaskId}\n";
-                APIHelper.ValidateResponse(result, msg);
+                APIHelper.ValidateResponse(JsonConvert.DeserializeObject(result.Content), msg);
                 return false;
             }
             catch
@@ -529,7 +529,7 @@ namespace RenderFarm
             }
             else
             {
-                APIHelper.ValidateResponse(result, "");
+                APIHelper.ValidateResponse(JsonConvert.DeserializeObject(result.Content), "");
             }
         }
 

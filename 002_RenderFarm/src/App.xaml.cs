@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace RenderFarm
+{
+    public partial class App : Application
+    {
+    }
+}
