@@ -28,11 +28,13 @@ namespace RenderFarm
 
         private static readonly string appFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RenderFarm");
         private static readonly string settingsFile = Path.Combine(appFolder, "settings.dat");
+        private static readonly string previewFolder = Path.Combine(appFolder, "Previews") + Path.DirectorySeparatorChar;
         private readonly UserSettings data = new UserSettings();
         public readonly string NoPreviewPath = "Resources/NoPreview.png";
 
         public SettingsHelper()
         {
+            Directory.CreateDirectory(previewFolder);
             if (!File.Exists(settingsFile))
             {
                 return;
@@ -105,8 +107,6 @@ namespace RenderFarm
 
         public string GetPreviewFolderPath()
         {
-            string previewFolder = Path.Combine(appFolder, "Previews") + Path.DirectorySeparatorChar;
-            Directory.CreateDirectory(previewFolder);
             return previewFolder;
         }
 

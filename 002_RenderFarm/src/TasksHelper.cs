@@ -21,6 +21,8 @@ namespace RenderFarm
         }
 
         private const string taskIdPrefix = "Id: ";
+        // Indexed by Record.state.
+        private static readonly string[] statuses = { TaskStatus.Wait, TaskStatus.Performed, TaskStatus.Suspended, TaskStatus.Completed, TaskStatus.Stopped };
 
         // Arguments are written key=value: sceneFile=, scenePreview=, sceneName=.
         public static string GetInfoFromConsole(string key)
@@ -38,7 +40,6 @@ namespace RenderFarm
 
         public Tasks GetNewTask(APIHelper.Record record)
         {
-            string[] statuses = { TaskStatus.Wait, TaskStatus.Performed, TaskStatus.Suspended, TaskStatus.Completed, TaskStatus.Stopped };
             return new Tasks
             {
                 TaskId = taskIdPrefix + record.id,
