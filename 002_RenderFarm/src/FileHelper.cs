@@ -28,14 +28,18 @@ namespace RenderFarm {
             matches = matches.Distinct().ToList();
 
             foreach (string match in matches) {
-                // Missing files go to errorTextures and are left out of the result, so their paths
-                // are never rewritten.
+                // Missing and unreadable files go to errorTextures and are left out of the result,
+                // so their paths are never rewritten.
                 if (!File.Exists(match)) {
                     errorTextures.Add(match);
                     continue;
                 }
 
                 string hash = CalculateHash(match);
+                if (hash == "") {
+                    errorTextures.Add(match);
+                    continue;
+                }
                 string ext = Path.GetExtension(match);
                 datas.Add(new ParseData(match, hash, ext));
             }
@@ -52,8 +56,8 @@ namespace RenderFarm {
                 }
             } catch (Exception) {
                 MessageBox.Show("Не удалось посчитать хеш для текстуры: " + path);
-                // On a read failure the hash is empty, so the local name becomes just the
-                // extension.
+                // On a read failure the hash is empty and the texture is reported with the missing
+                // ones.
                 return "";
             }
 

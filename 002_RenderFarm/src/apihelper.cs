@@ -107,10 +107,14 @@ namespace RenderFarm
             request.AddParameter("application/json", stringifyBody, ParameterType.RequestBody);
             var response = await restClient.ExecuteAsync(request);
             dynamic validationBody = JsonConvert.DeserializeObject<dynamic>(response.Content);
-            // The first response cookie is taken as the session cookie; a response without cookies
-            // throws here before isUserLogin is set.
-            cookieName = response.Cookies[0].Name;
-            cookieValue = response.Cookies[0].Value;
+            // Without a body (the server can't be reached) the login fails with nothing to validate.
+            if (validationBody == null) return response;
+            // The first response cookie, when there is one, is taken as the session cookie.
+            if (response.Cookies.Count > 0)
+            {
+                cookieName = response.Cookies[0].Name;
+                cookieValue = response.Cookies[0].Value;
+            }
             // Set to true before validation and reset below if the code is not accepted, so the
             // cookie and username are stored even for a rejected login.
             isUserLogin = true;
@@ -123,9 +127,9 @@ namespace RenderFarm
         {
             var baseUrl = baseUrlRender + $"auth?logout";
             restClient.BaseUrl = new Uri(baseUrl);
-            // Sent without the session cookie; isUserLogin is cleared only after the request
+            // Sent with the session cookie; isUserLogin is cleared only after the request
             // completes, and as async void any failure cannot be awaited or caught by the caller.
-            var request = CreateRequest(Method.POST, addCookie: false);
+            var request = CreateRequest(Method.POST, addCookie: true);
             await restClient.ExecuteAsync(request);
             isUserLogin = false;
         }

@@ -58,6 +58,7 @@ namespace RenderFarm
                     // upload in CheckNeedFilesAndUpload.
                     ManualMode = true;
                     await UploadInfoFromSceneVray(openFileDialog.FileName, openFileDialog.OpenFile(), "");
+                    ManualMode = false;
                     main.Preloader.Visibility = Visibility.Hidden;
                 }
             }
@@ -65,6 +66,7 @@ namespace RenderFarm
             {
                 // Hides the preloader on failure too, since the success path that hides it is
                 // skipped.
+                ManualMode = false;
                 main.Preloader.Visibility = Visibility.Hidden;
                 MessageBox.Show(er.Message);
             }
@@ -261,6 +263,8 @@ namespace RenderFarm
             if (!exists)
             {
                 var preview = await client.DownloadPreview(url);
+                // An error answer is not cached, so the preview is asked for again later.
+                if (preview.StatusCode != HttpStatusCode.OK) return 0;
                 using (FileStream file = new FileStream(path, FileMode.Create))
                 {
                     file.Write(preview.RawBytes, 0, preview.RawBytes.Length);
@@ -313,14 +317,13 @@ namespace RenderFarm
             // The scene uploaded is the temporary copy with texture paths rewritten, so it must
             // already be written to disk before this call.
             var sceneResponce = await client.UploadFile(vrayPathTemp, APIHelper.FileType.VRScene);
-            var taskResponse = JsonConvert.DeserializeObject<APIHelper.FilesResponse>(sceneResponce.Content);
-            var checkResult = await client.UploadTexturesList(texturesInfo, taskResponse.task_id);
-            var checkResponse = JsonConvert.DeserializeObject<APIHelper.FilesResponse>(checkResult.Content);
-
             if (sceneResponce.StatusCode != HttpStatusCode.OK)
             {
                 throw new Exception($"Код ошибки при загрузке задачи: {(int)sceneResponce.StatusCode}");
             }
+            var taskResponse = JsonConvert.DeserializeObject<APIHelper.FilesResponse>(sceneResponce.Content);
+            var checkResult = await client.UploadTexturesList(texturesInfo, taskResponse.task_id);
+            var checkResponse = JsonConvert.DeserializeObject<APIHelper.FilesResponse>(checkResult.Content);
 
 
             // Files opened from the dialog set ManualMode, which skips preview upload; otherwise a
@@ -348,10 +351,10 @@ namespace RenderFarm
                 if (checkResponse.code == 10)
                 {
                     await GetAllTasks();
-                    // Reloads the current page so the newly created task is present in the list;
-                    // the lookup matches the display text "Id: " plus the id, so it depends on the
-                    // format TasksHelper gives TaskId.
-                    var task = tasks.Where(item => item.TaskId == $"Id: {taskResponse.task_id}").ToList()[0];
+                    // Reloads the current page; the newly created task is in the list only when that
+                    // page shows it, and only then is its progress shown. The lookup matches the
+                    // display text "Id: " plus the id, so it depends on the format TasksHelper gives TaskId.
+                    var task = tasks.Where(item => item.TaskId == $"Id: {taskResponse.task_id}").FirstOrDefault();
                     // Splits 100 percent evenly over the missing textures with integer division,
                     // so 3 textures give steps of 33 and the bar ends at 99; more than 100
                     // textures give a step of 0.
@@ -360,7 +363,7 @@ namespace RenderFarm
                     foreach (APIHelper.TextureInfo texture in checkResponse.need_textures)
                     {
                         await client.UploadFile(texture.path, APIHelper.FileType.Texture);
-                        TasksHelper.SetTaskProgress(task, uploadedFile);
+                        if (task != null) TasksHelper.SetTaskProgress(task, uploadedFile);
                         uploadedFile += progressStep;
                         UpdateTaskList();
                     }

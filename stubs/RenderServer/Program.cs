@@ -47,6 +47,7 @@ app.MapPost("/api/v2/render/auth", async (HttpContext ctx) =>
             sessions.Add((string)ctx.Items["session"]!);
             return Results.Json(new { code = Code.OK, username = login });
         case "logout":
+            sessions.Remove((string)ctx.Items["session"]!);
             return Results.Json(new { code = Code.OK });
     }
     return Results.NotFound();

@@ -1,4 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace RenderFarm.Tests
@@ -37,6 +41,22 @@ namespace RenderFarm.Tests
             string local = new FileHelper().ChangePathToLocal(scene, textures);
 
             Assert.Equal("file=\".\\A1B2.png\";\nfile=\".\\A1B2.png\";\nfile=\".\\C3D4.hdr\";", local);
+        }
+
+        [Fact]
+        public async Task LoginToAServerThatCannotBeReachedFailsWithoutThrowing()
+        {
+            // Nothing listens on a port that was just closed, so the answer has no body and no cookie.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Environment.SetEnvironmentVariable("RENDERFARM_SERVER", $"http://localhost:{port}/");
+            var client = new APIHelper();
+
+            await client.LoginClient("user", "secret");
+
+            Assert.False(client.isUserLogin);
         }
 
         [Fact]
