@@ -45,14 +45,14 @@ namespace RenderFarm
 
         private void ChangeExeForResultPath(object sender, RoutedEventArgs e)
         {
-            var openDirectory = new OpenFileDialog();
-            openDirectory.InitialDirectory = "c:\\";
-            openDirectory.Filter = "Приложение (*.exe)|*.exe";
-            openDirectory.FilterIndex = 1;
-            openDirectory.RestoreDirectory = true;
-            if (openDirectory.ShowDialog() == true)
+            var openFileDialog = new OpenFileDialog();
+            openFileDialog.InitialDirectory = "c:\\";
+            openFileDialog.Filter = "Приложение (*.exe)|*.exe";
+            openFileDialog.FilterIndex = 1;
+            openFileDialog.RestoreDirectory = true;
+            if (openFileDialog.ShowDialog() == true)
             {
-                pathToExe.Text = openDirectory.FileName;
+                pathToExe.Text = openFileDialog.FileName;
             }
         }
 

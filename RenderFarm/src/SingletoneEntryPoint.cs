@@ -12,7 +12,7 @@ namespace RenderFarm
     [DllImport("user32.dll")]
     static extern bool ShowWindow(IntPtr hWnd, Int32 nCmdShow);
     private const Int32 SW_SHOWNORMAL = 1;
-    private const string appIp = "RenderFarm-Online123";
+    private const string appId = "RenderFarm-Online123";
     private static UInt32 messageId = 0;
     private static readonly Mutex mutex = new Mutex(true, "{8F6F0AC4-B9A1-45fd-A8CF-72F04E6BDE8F}");
 
@@ -56,7 +56,7 @@ namespace RenderFarm
       app.Run();
       mutex.ReleaseMutex();
 
-      messageId = RegisterWindowMessage(appIp);
+      messageId = RegisterWindowMessage(appId);
       MainWindow parent = (app.MainWindow as MainWindow);
 
       if (parent != null)

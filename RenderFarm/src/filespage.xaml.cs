@@ -409,9 +409,9 @@ namespace RenderFarm
                 menu.ContextMenu.IsOpen = true;
                 // Items are picked by position and must match the menu order: Pause, Resume, Stop,
                 // Download. A status change only changes which of them are enabled.
-                MenuItem back = (MenuItem)menu.ContextMenu.Items[0];
-                MenuItem pause = (MenuItem)menu.ContextMenu.Items[1];
-                MenuItem resume = (MenuItem)menu.ContextMenu.Items[2];
+                MenuItem pause = (MenuItem)menu.ContextMenu.Items[0];
+                MenuItem resume = (MenuItem)menu.ContextMenu.Items[1];
+                MenuItem stop = (MenuItem)menu.ContextMenu.Items[2];
                 MenuItem download = (MenuItem)menu.ContextMenu.Items[3];
                 var parent = menu.Parent as Grid;
                 TasksHelper.Tasks task = parent.DataContext as TasksHelper.Tasks;
@@ -424,9 +424,9 @@ namespace RenderFarm
                 // opened.
                 CurrentTaskId = TasksHelper.GetTaskId(task);
 
-                back.IsEnabled = false;
                 pause.IsEnabled = false;
                 resume.IsEnabled = false;
+                stop.IsEnabled = false;
                 download.IsEnabled = false;
 
                 var status = task.ResultStatus;
@@ -436,13 +436,13 @@ namespace RenderFarm
                 }
                 if (status == TasksHelper.TaskStatus.Suspended)
                 {
-                    pause.IsEnabled = true;
                     resume.IsEnabled = true;
+                    stop.IsEnabled = true;
                 }
                 if (status == TasksHelper.TaskStatus.Wait || status == TasksHelper.TaskStatus.Performed)
                 {
-                    back.IsEnabled = true;
-                    resume.IsEnabled = true;
+                    pause.IsEnabled = true;
+                    stop.IsEnabled = true;
                 }
             }
         }
