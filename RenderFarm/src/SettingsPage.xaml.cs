@@ -153,7 +153,7 @@ namespace RenderFarm
             {
                 GPU.IsChecked = true;
                 CPUSetting.IsEnabled = false;
-                RatioLabel.Content = $"Коэффициент списания времени: {6}";
+                RatioLabel.Content = $"Коэффициент списания времени: {baseGPURatio}";
             }
             else
             {

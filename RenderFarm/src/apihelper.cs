@@ -34,7 +34,7 @@ namespace RenderFarm
             HttpWebResponse response = null;
             try
             {
-                response = (HttpWebResponse) ((HttpWebRequest) HttpWebRequest.Create(URL)).GetResponse();
+                response = (HttpWebResponse) HttpWebRequest.Create(URL).GetResponse();
                 DateTime currentVersionDate = File.GetLastWriteTime(Process.GetCurrentProcess().MainModule.FileName);
                 // The one-day margin means the installer must be modified more than a day after
                 // this executable's last write time before an update is offered; nearer timestamps

@@ -163,7 +163,7 @@ namespace RenderFarm
                     UpdateTaskList();
                     // Ten records per page, rounded up: 25 records give 25 / 10 = 2 plus one for
                     // the remainder, so 3 pages; 20 records give exactly 2.
-                    var intPart = Int32.Parse(tasksResponse.totalRecords.ToString()) / 10;
+                    var intPart = tasksResponse.totalRecords / 10;
                     if (tasksResponse.totalRecords % 10 != 0) intPart++;
                     pagesCount = intPart;
                     UpdatePagination();
@@ -233,7 +233,7 @@ namespace RenderFarm
 
             try
             {
-                IRestResponse result = await client.FetchTaskAction(currentTaskId, "downloadResult");
+                IRestResponse result = await client.FetchTaskAction(currentTaskId, APIHelper.TaskActions.downloadResult);
                 // A successful download returns raw image bytes; an error comes back as JSON with
                 // a code field, which is detected here by looking for that word in the body.
                 if (!result.Content.Contains("code"))
@@ -489,7 +489,7 @@ namespace RenderFarm
 
         private async void Stop_Click(object sender, RoutedEventArgs e)
         {
-            await client.FetchTaskAction(CurrentTaskId, "stopTask");
+            await client.FetchTaskAction(CurrentTaskId, APIHelper.TaskActions.stopTask);
         }
 
         private async void Resume_Click(object sender, RoutedEventArgs e)
@@ -497,7 +497,7 @@ namespace RenderFarm
             // Resuming is refused locally when no minutes remain; the balance comes from the last
             // UpdateTimeLeft call.
             if (AllMinutes > 0) { 
-                await client.FetchTaskAction(CurrentTaskId, "resumeTask");
+                await client.FetchTaskAction(CurrentTaskId, APIHelper.TaskActions.resumeTask);
             } else
             {
                 ShowZeroBalanceWarning();
@@ -506,12 +506,12 @@ namespace RenderFarm
 
         private async void Pause_Click(object sender, RoutedEventArgs e)
         {
-            await client.FetchTaskAction(CurrentTaskId, "pauseTask");
+            await client.FetchTaskAction(CurrentTaskId, APIHelper.TaskActions.pauseTask);
         }
 
         private async void Download_Click(object sender, RoutedEventArgs e)
         {
-            var result = await client.FetchTaskAction(CurrentTaskId, "downloadResult");
+            var result = await client.FetchTaskAction(CurrentTaskId, APIHelper.TaskActions.downloadResult);
             if (!result.Content.Contains("code"))
             {
                 var dialog = new SaveFileDialog()
